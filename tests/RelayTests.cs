@@ -73,7 +73,7 @@ public class RelayTests
     }
 
     [Fact]
-    public void Buy()
+    public async Task Buy()
     {
         var r = Run(4, null, "{'n':1,'op':'buy','store':'c1'}", "{'n':2,'op':'init','hwnd':7}",
             "{'n':3,'op':'buy','store':'c1'}", "{'n':4,'op':'buy','store':'zz'}");
@@ -87,7 +87,7 @@ public class RelayTests
         StoreContext.PurchaseStatus = StorePurchaseStatus.AlreadyPurchased;
         var handle = typeof(StoreContext).Assembly.GetType("RealDriftStore").GetMethod("Handle", BindingFlags.NonPublic | BindingFlags.Static);
         Func<string, Task<Dictionary<string, object>>> call = s => (Task<Dictionary<string, object>>)handle.Invoke(null, new object[] { Parse(s.Replace('\'', '"')) });
-        call("{'op':'init','hwnd':7}").Wait();
-        Assert.True((bool)call("{'op':'buy','store':'c1'}").Result["ok"]);
+        await call("{'op':'init','hwnd':7}");
+        Assert.True((bool)(await call("{'op':'buy','store':'c1'}"))["ok"]);
     }
 }
