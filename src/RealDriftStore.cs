@@ -110,6 +110,7 @@ static class RealDriftStore
         Console.InputEncoding = Encoding.UTF8;
         Console.OutputEncoding = new UTF8Encoding(false);
         string line;
+        var pending = new List<Task>();
         while ((line = Console.In.ReadLine()) != null)
         {
             Dictionary<string, object> m;
@@ -126,11 +127,12 @@ static class RealDriftStore
             // Only init is awaited before the next line is read, so requests after it use a
             // context already bound to the window. Other ops run concurrently, and their replies
             // can arrive out of order; the peer matches them by "n".
-            if (Convert.ToString(m.ContainsKey("op") ? m["op"] : "") == "init") t.Wait();
-            t.ContinueWith(delegate (Task<Dictionary<string, object>> x)
+            if (Convert.ToString(m.ContainsKey("op") ? m["op"] : "") == "init") try { t.Wait(); } catch { }
+            pending.Add(t.ContinueWith(delegate (Task<Dictionary<string, object>> x)
             {
                 Reply(n, x.IsFaulted ? Fail(x.Exception.GetBaseException().Message) : x.Result);
-            });
+            }));
         }
+        Task.WaitAll(pending.ToArray());
     }
 }

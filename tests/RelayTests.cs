@@ -29,9 +29,9 @@ public class RelayTests
         using (var p = Process.Start(psi))
         {
             foreach (var l in lines) p.StandardInput.WriteLine(l.Replace('\'', '"'));
+            p.StandardInput.Close();
             var r = new Dictionary<int, Dictionary<string, object>>();
             while (r.Count < expect) { var m = Parse(p.StandardOutput.ReadLine()); r.Add((int)m["n"], m); }
-            p.StandardInput.Close();
             Assert.Null(p.StandardOutput.ReadLine());
             return r;
         }
